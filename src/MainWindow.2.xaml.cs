@@ -3,8 +3,6 @@ using System.IO.Compression;
 using System.Threading;
 using System.Xml.Linq;
 
-using CommunityToolkit.WinUI.Controls;
-
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;
@@ -23,10 +21,7 @@ using WebPilot.Models;
 using WebPilot.Services;
 
 using Microsoft.UI.Xaml;
-using WebPilot.Pages;
-using WebPilot.Dialogs;
 using Windows.System;
-using DownloadsPage = WebPilot.Pages.DownloadsPage;
 using System.Linq;
 using System.Drawing;
 using Windows.UI;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Text.Json;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using WebPilot.Helpers;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -15,7 +14,6 @@ using Windows.Storage;
 using Windows.Storage.Pickers;
 using WebPilot.Models;
 using WebPilot.Services;
-using WebPilot.ViewModels;
 
 namespace WebPilot;
 

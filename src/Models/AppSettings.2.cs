@@ -1,12 +1,10 @@
-using WebPilot.Helpers;
-
 namespace WebPilot.Models
 {
     /// <summary>
     /// Persisted user preferences; every property has a default so a missing or older settings file
     /// still yields a usable object.
     /// </summary>
-    public class AppSettings
+    public partial class AppSettings
     {
         /// <summary>
         /// Seeded from the built-in browser list, so a fresh settings object already knows the

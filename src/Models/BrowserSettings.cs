@@ -35,5 +35,14 @@ namespace WebPilot.Models
         public string VersionCheckUrl       { get; set; } = string.Empty;
         public string VersionJsonPath       { get; set; } = string.Empty;
         public string WingetId              { get; set; } = string.Empty;
+
+        /// <summary>
+        /// For Firefox-family browsers ("-profile $"), the user folder holding profiles.ini and the
+        /// Profiles folder; null for other browsers.
+        /// </summary>
+        public string? MozillaDir =>
+            Arguments.StartsWith("-profile", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(ProfilesFolder)
+                ? Path.GetDirectoryName(ProfilesFolder.TrimEnd('\\', '/'))
+                : null;
     }
 }

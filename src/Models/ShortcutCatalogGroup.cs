@@ -12,6 +12,16 @@ public class ShortcutCatalogGroup
 }
 
 /// <summary>
+/// One link of the catalog, with the name of the group it belongs to.
+/// </summary>
+public class ShortcutCatalogItem
+{
+    public string GroupName { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string Url { get; set; } = string.Empty;
+}
+
+/// <summary>
 /// Bindable input for creating a web shortcut; mask name and background start as "carré arrondi"
 /// and "Transparent", and all other text fields start empty.
 /// </summary>

@@ -24,6 +24,10 @@ public static class FakeBrowserDetector
         public IReadOnlyList<string> ExecutableNames { get; init; } = Array.Empty<string>();
         public IReadOnlyList<string> InstallPaths { get; init; } = Array.Empty<string>();
         public string Description { get; init; } = string.Empty;
+        /// <summary>
+        /// Identifiant du paquet winget, vide quand winget n'en connaît pas.
+        /// </summary>
+        public string WingetId { get; init; } = string.Empty;
     }
 
     /// <summary>
@@ -141,6 +145,7 @@ public static class FakeBrowserDetector
         new FakeBrowserDefinition
         {
             Key = "Maxthon",
+            WingetId = "Maxthon.Maxthon",
             Name = "Maxthon",
             ExecutableNames = new[]
             {
@@ -175,6 +180,7 @@ public static class FakeBrowserDetector
         new FakeBrowserDefinition
         {
             Key = "ComodoDragon",
+            WingetId = "Comodo.ComodoDragon",
             Name = "Comodo Dragon",
             ExecutableNames = new[]
             {
@@ -192,6 +198,7 @@ public static class FakeBrowserDetector
         new FakeBrowserDefinition
         {
             Key = "CentBrowser",
+            WingetId = "CentStudio.CentBrowser",
             Name = "Cent Browser",
             ExecutableNames = new[]
             {
@@ -210,6 +217,7 @@ public static class FakeBrowserDetector
         new FakeBrowserDefinition
         {
             Key = "SlimjetBrowser",
+            WingetId = "FlashPeak.Slimjet",
             Name = "Slimjet Browser",
             ExecutableNames = new[]
             {

@@ -105,6 +105,29 @@ namespace WebPilot.Services
         }
 
         /// <summary>
+        /// Lit un catalogue au format JSON : un tableau de groupes
+        /// [{"Name": "...", "Items": [{"Name": "...", "Url": "..."}]}]. Null si le JSON ne contient aucun groupe.
+        /// </summary>
+        public static List<ShortcutCatalogGroup>? LoadFromJson(string json)
+        {
+            var groups = JsonSerializer.Deserialize<List<ShortcutCatalogGroup>>(json);
+            return groups is { Count: > 0 } ? groups : null;
+        }
+
+        /// <summary>
+        /// Écrit les groupes dans liste.xml, là où LoadCatalog les lit. Le fichier n'a pas d'attribut
+        /// Version : la prochaine mise à jour signée du catalogue le remplacera.
+        /// </summary>
+        public static void SaveToLocal(List<ShortcutCatalogGroup> catalog)
+        {
+            var doc = new XDocument(new XElement("Annuaire",
+                catalog.Select(g => new XElement("Groupe", new XAttribute("Nom", g.Name),
+                    g.Items.Select(i => new XElement("Lien", new XElement("Nom", i.Name), new XElement("Url", i.Url)))))));
+            System.IO.Directory.CreateDirectory(CacheFolder);
+            doc.Save(CatalogFilePath);
+        }
+
+        /// <summary>
         /// Met à jour le catalogue en téléchargeant le manifeste signé, puis en vérifiant le
         /// checksum de chaque fichier (liste.xml, icones.zip, masques.zip) avant toute
         /// écriture dans le cache. Un seul checksum invalide suffit à annuler la mise à jour.

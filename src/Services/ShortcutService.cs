@@ -268,6 +268,59 @@ public static class ShortcutService
         }
     }
 
+    /// <summary>
+    /// Profils du dossier ProfilesFolder d'un navigateur, chacun avec le nombre de raccourcis du
+    /// Bureau qui le lancent. Le nom affiché suit la règle de Firefox : "abc.default-release"
+    /// donne "default-release".
+    /// </summary>
+    public static List<(string displayName, string profilePath, int shortcutCount)> ListBrowserProfilesWithShortcutCount(BrowserSettings browser)
+    {
+        var profiles = new List<(string displayName, string profilePath, int shortcutCount)>();
+        if (string.IsNullOrWhiteSpace(browser.ProfilesFolder) || !Directory.Exists(browser.ProfilesFolder))
+        {
+            return profiles;
+        }
+
+        var shortcuts = GetDesktopShortcuts();
+        foreach (var dir in Directory.GetDirectories(browser.ProfilesFolder))
+        {
+            var dirName = Path.GetFileName(dir);
+            var displayName = dirName.Contains('.') ? dirName[(dirName.IndexOf('.') + 1)..] : dirName;
+            profiles.Add((displayName, dir, shortcuts.Count(s => LaunchesProfile(s, dir))));
+        }
+        return profiles;
+    }
+
+    /// <summary>Vrai quand les arguments du raccourci contiennent le chemin du profil.</summary>
+    public static bool LaunchesProfile(DesktopShortcutInfo shortcut, string profilePath)
+    {
+        return !string.IsNullOrWhiteSpace(shortcut.Arguments)
+            && shortcut.Arguments.Contains(profilePath.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// Supprime les raccourcis donnés et, si <paramref name="deleteIcons"/>, les icônes que
+    /// WebPilot avait générées pour eux dans ShortcutIconService.OutputFolder.
+    /// </summary>
+    public static Task Remove(List<ShortcutItem> items, bool deleteIcons)
+    {
+        return Task.Run(() =>
+        {
+            foreach (var item in items)
+            {
+                DeleteShortcut(item.Shortcut.FullPath);
+                var icon = item.Shortcut.IconLocation ?? string.Empty;
+                var lastComma = icon.LastIndexOf(',');
+                var iconFile = lastComma > 0 ? icon[..lastComma] : icon;
+                if (deleteIcons && !string.IsNullOrWhiteSpace(iconFile)
+                    && Path.GetFullPath(iconFile).StartsWith(ShortcutIconService.OutputFolder, StringComparison.OrdinalIgnoreCase))
+                {
+                    DeleteShortcut(iconFile);
+                }
+            }
+        });
+    }
+
     // -------------------------------------------------------------------------
     // Helpers
     // -------------------------------------------------------------------------

@@ -45,7 +45,8 @@ public sealed class UpdateService : IDisposable
             }
 
             info = await TryGetXmlUpdateAsync(cancellationToken);
-            LastError = null;
+            if (info != null)
+                LastError = null;
             return info;
         }
         catch (Exception ex)
@@ -104,12 +105,43 @@ public sealed class UpdateService : IDisposable
         }
 
         var document = await response.Content.ReadAsStringAsync(cancellationToken);
-        return BuildMissingFieldsMessage();
+        TryParseSimpleXml(document, out var fields);
+        var missingFields = BuildMissingFieldsMessage(fields);
+        if (fields == null || missingFields != null)
+        {
+            LastError = missingFields;
+            return null;
+        }
+
+        string? Field(string name) => string.IsNullOrWhiteSpace(fields[name]) ? null : fields[name];
+        return new AppUpdateInfo
+        {
+            Version = fields["version"],
+            Url = Field("url"),
+            InstallerUrl = Field("installerUrl"),
+            MsixUrl = Field("msixUrl"),
+            ZipUrl = Field("zipUrl"),
+            Hash = Field("hash"),
+            Mandatory = bool.TryParse(fields["mandatory"], out var mandatory) && mandatory,
+            Changelog = Field("changelog")
+        };
     }
 
-    private static AppUpdateInfo? BuildMissingFieldsMessage()
+    /// <summary>
+    /// Null quand update.xml a une version et un lien de téléchargement (MSIX ou ZIP) ; sinon le
+    /// message qui nomme ce qui manque.
+    /// </summary>
+    private static string? BuildMissingFieldsMessage(Dictionary<string, string>? fields)
     {
-        return null;
+        if (fields == null)
+            return "Le fichier update.xml est illisible (élément racine <update> attendu).";
+
+        var missing = new List<string>();
+        if (string.IsNullOrWhiteSpace(fields["version"]))
+            missing.Add("version");
+        if (string.IsNullOrWhiteSpace(fields["msixUrl"]) && string.IsNullOrWhiteSpace(fields["zipUrl"]))
+            missing.Add("msixUrl ou zipUrl");
+        return missing.Count == 0 ? null : $"Le fichier update.xml est incomplet : {string.Join(", ", missing)} manquant(s).";
     }
 
     public async Task<bool> DownloadUpdateAsync(AppUpdateInfo info, IProgress<double>? progress = null, CancellationToken cancellationToken = default)
@@ -121,6 +153,7 @@ public sealed class UpdateService : IDisposable
             try
             {
                 await DownloadAndInstallMsixAsync(info.MsixUrl, tempFile, info.Hash, progress, cancellationToken);
+                MarkUpdatePending(info.Version);
                 await TryInstallCatalogFromUpdateAsync(cancellationToken);
                 LastError = null;
                 return true;
@@ -143,7 +176,7 @@ public sealed class UpdateService : IDisposable
         {
             try
             {
-                await DownloadAndInstallZipAsync(info.ZipUrl, info.Hash, progress, cancellationToken);
+                await DownloadAndInstallZipAsync(info.ZipUrl, info.Hash, info.Version, progress, cancellationToken);
                 await TryInstallCatalogFromUpdateAsync(cancellationToken);
                 LastError = null;
                 return true;
@@ -249,7 +282,7 @@ public sealed class UpdateService : IDisposable
         File.Delete(tempFile);
     }
 
-    private async Task DownloadAndInstallZipAsync(string zipUrl, string? hash, IProgress<double>? progress, CancellationToken cancellationToken)
+    private async Task DownloadAndInstallZipAsync(string zipUrl, string? hash, string version, IProgress<double>? progress, CancellationToken cancellationToken)
     {
         var tempZip = Path.Combine(Path.GetTempPath(), $"webpilot_app_{DateTime.Now:yyyyMMdd_HHmmss}.zip");
         var tempExtractDir = Path.Combine(Path.GetTempPath(), $"webpilot_extract_{DateTime.Now:yyyyMMdd_HHmmss}");
@@ -309,6 +342,7 @@ public sealed class UpdateService : IDisposable
             Debug.WriteLine($"[UpdateService] Current exe path: {currentExePath}");
             Debug.WriteLine($"[UpdateService] Install directory: {installDir}");
 
+            MarkUpdatePending(version);
             InstallZipAndRestart(tempExtractDir, currentExePath);
             progress?.Report(90);
         }
@@ -375,6 +409,50 @@ public sealed class UpdateService : IDisposable
 
         Process.Start(psi);
         Environment.Exit(0);
+    }
+
+    /// <summary>Dossier des données de l'application (profils, réglages, journaux).</summary>
+    public static string AppDataFolder => ApplicationEnvironment.BaseDataFolder;
+
+    /// <summary>
+    /// Version installée sur le disque (MSIX installé ou fichiers ZIP copiés) mais pas encore
+    /// celle du processus en cours.
+    /// </summary>
+    private static string PendingUpdateFile => Path.Combine(ApplicationEnvironment.UpdateFolder, "pending_update.txt");
+
+    private static void MarkUpdatePending(string version)
+    {
+        Directory.CreateDirectory(ApplicationEnvironment.UpdateFolder);
+        File.WriteAllText(PendingUpdateFile, version);
+    }
+
+    /// <summary>
+    /// La version notée par la dernière mise à jour installée, si elle est plus récente que la
+    /// version en cours ; sinon null.
+    /// </summary>
+    public static string? GetPendingUpdateVersion()
+    {
+        if (!File.Exists(PendingUpdateFile))
+            return null;
+        var pending = File.ReadAllText(PendingUpdateFile).Trim();
+        return Version.TryParse(pending, out var pendingVersion) && pendingVersion > Version.Parse(AppConstants.AppVersion)
+            ? pending
+            : null;
+    }
+
+    public static bool IsUpdatePending() => File.Exists(PendingUpdateFile);
+
+    /// <summary>
+    /// Clôt la mise à jour notée : la marque est toujours effacée, pour qu'un démarrage ne
+    /// redémarre jamais en boucle. Vrai (un redémarrage est utile) seulement si le processus en
+    /// cours est plus ancien que la version installée.
+    /// </summary>
+    public static bool ApplyPendingUpdate()
+    {
+        var pending = GetPendingUpdateVersion();
+        if (IsUpdatePending())
+            File.Delete(PendingUpdateFile);
+        return pending != null;
     }
 
     public static bool TryParseSimpleXml(string document, out Dictionary<string, string>? result)
