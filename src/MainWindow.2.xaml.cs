@@ -442,7 +442,7 @@ public sealed partial class MainWindow : Window
     private void NewButton_Click(object sender, RoutedEventArgs e)
     {
         var browserKey = GetCurrentBrowserKey();
-        _ = ShowProfileEditorAsync(new Profile { BrowserKey = browserKey }, isNew: true);
+        _ = ShowProfileDialogAsync(new Profile { BrowserKey = browserKey }, isNew: true);
     }
 
     private string GetCurrentBrowserKey()
@@ -481,7 +481,7 @@ public sealed partial class MainWindow : Window
     {
         if (ProfilesGridView.SelectedItem is Profile profile)
         {
-            await ShowProfileEditorAsync(profile, isNew: false);
+            await ShowProfileDialogAsync(profile, isNew: false);
         }
     }
 

@@ -1,4 +1,5 @@
 #pragma warning disable WUXC001, WUXC015, IDE1006
+using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
@@ -404,6 +405,14 @@ public sealed partial class MainWindow : Window
             btnInspect.Content = inStack;
             btnInspect.Click += InspectBrowserProfiles_Click;
             actions.Children.Add(btnInspect);
+
+            var btnProfiles = new Button { Tag = browser };
+            var pStack = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 6 };
+            pStack.Children.Add(new FontIcon { Glyph = "\uEA86", FontSize = 13 });
+            pStack.Children.Add(new TextBlock { Text = "Accueil et extensions", VerticalAlignment = VerticalAlignment.Center });
+            btnProfiles.Content = pStack;
+            btnProfiles.Click += ShowBrowserProfiles_Click;
+            actions.Children.Add(btnProfiles);
         }
 
         SoftwaresDetailsContent.Children.Add(actions);
@@ -468,7 +477,7 @@ public sealed partial class MainWindow : Window
                 // Runs the browser executable with --version, from its own folder, with a 10000 ms
                 // limit. Any blank output, including a timeout or failure that returns nothing, is
                 // reported as an error.
-                string output = await RunCommandCaptureAsync(path!, "--version", Path.GetDirectoryName(path)!, 10000);
+                string output = await RunCommandCaptureAsync(Path.Combine(path!, browser.ExecutableName), "--version", path!, 10000);
                 versionRing.Visibility = Visibility.Collapsed;
                 // versionResult is shown but never given text. The outcome appears only in
                 // versionInfoBar.
@@ -485,6 +494,48 @@ public sealed partial class MainWindow : Window
         }
 
         SoftwaresDetailsPanel.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>
+    /// Runs a program and returns its trimmed standard output; empty when it cannot start, fails
+    /// or is still running after <paramref name="timeoutMs"/> (it is then killed).
+    /// </summary>
+    private static async Task<string> RunCommandCaptureAsync(string fileName, string arguments, string workingDirectory, int timeoutMs)
+    {
+        Process? process = null;
+        try
+        {
+            process = Process.Start(new ProcessStartInfo
+            {
+                FileName = fileName,
+                Arguments = arguments,
+                WorkingDirectory = workingDirectory,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                CreateNoWindow = true
+            });
+            if (process is null) return string.Empty;
+
+            using var timeout = new CancellationTokenSource(timeoutMs);
+            var output = await process.StandardOutput.ReadToEndAsync(timeout.Token);
+            await process.WaitForExitAsync(timeout.Token);
+            return output.Trim();
+        }
+        catch (OperationCanceledException)
+        {
+            LogService.Warning($"{fileName} {arguments} : délai de {timeoutMs} ms dépassé.", "MainWindow.RunCommandCaptureAsync");
+            try { process?.Kill(entireProcessTree: true); } catch { }
+            return string.Empty;
+        }
+        catch (Exception ex)
+        {
+            LogService.Exception(ex, "MainWindow.RunCommandCaptureAsync");
+            return string.Empty;
+        }
+        finally
+        {
+            process?.Dispose();
+        }
     }
 
     private void UpdateSoftwareCard(BrowserSettings browser)

@@ -494,6 +494,6 @@ public sealed partial class MainWindow : Window
     private void ContextMenuEdit_Click(object sender, RoutedEventArgs e)
     {
         if (ProfilesGridView.SelectedItem is Profile profile)
-            _ = ShowProfileEditorAsync(profile, false);
+            _ = ShowProfileDialogAsync(profile, false);
     }
 }

@@ -82,14 +82,6 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async void SortByCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
-    {
-        // Falls back to "Name" when there is no selection or the item has no string Tag.
-        _settings.ProfileSortBy = (SortByCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "Name";
-        await _settingsService.SaveAsync(_settings);
-        RefreshGroupedProfiles();
-    }
-
     private async Task ShowProfileDialogAsync(Profile profile, bool isNew)
     {
         // Suggestions are the distinct, non-blank categories of existing profiles in

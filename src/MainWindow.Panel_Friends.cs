@@ -204,7 +204,7 @@ public sealed partial class MainWindow
 
         // Runs only after a successful uninstall; the software page is then rebuilt to reflect it.
         _statusBarService.RollbackApplication();
-        PopulateSoftwaresPage();
+        BuildSoftwaresPage();
     }
 
     // ---------- Panel: Inspection Profils ----------
@@ -271,6 +271,43 @@ public sealed partial class MainWindow
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// Resolves a path against the roaming AppData folder; an absolute path is returned as it is.
+    /// </summary>
+    private static string RoamingPath(string path)
+    {
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), path);
+    }
+
+    /// <summary>
+    /// Deletes a browser's user folder with everything in it; a failure is logged and shown.
+    /// </summary>
+    private void UninstallMozillaFolder(string root)
+    {
+        try
+        {
+            if (Directory.Exists(root))
+                Directory.Delete(root, recursive: true);
+            LogService.Info($"Dossier utilisateur supprimé : {root}", "MainWindow.UninstallMozillaFolder");
+        }
+        catch (Exception ex)
+        {
+            LogService.Exception(ex, "MainWindow.UninstallMozillaFolder");
+            ShowInfoBar($"Impossible de supprimer {root} : {ex.Message}", InfoBarSeverity.Error);
+        }
+    }
+
+    /// <summary>
+    /// After a user folder is removed, reloads the profiles from disk (their folders are gone) and
+    /// refreshes the shortcuts page, whose profiles and desktop shortcuts changed too.
+    /// </summary>
+    private void RollbackAndRefreshShortcutsPage()
+    {
+        _profileService.Load(_settings);
+        RefreshGroupedProfiles();
+        _shortcutsPageInstance?.SetMode(_currentPage != "ModifyShortcuts");
     }
 
     /// <summary>

@@ -216,7 +216,7 @@ public sealed partial class MainWindow
     private async Task<(bool Success, bool Updated)> UpdateCatalogAsync()
     {
         var url = _settings.UpdateUrl?.Trim().TrimEnd('/') ?? "https://logiciels.milano.fr/WebPilot";
-        var result = await ShortcutCatalogService.UpdateCatalogAsync($"{url}/liste.xml");
+        (bool Success, bool Updated) result = await ShortcutCatalogService.UpdateCatalogAsync($"{url}/liste.xml");
         // The version text is refreshed whether or not the download succeeded.
         UpdateAboutCatalogStatus();
 

@@ -25,6 +25,8 @@ public sealed partial class MainWindow : Window
     private readonly UpdateService _updateService = new();
     private BrowserUpdateService? _browserUpdateService;
     private TrayIconService? _trayIcon;
+    private readonly MessageBoxService _msgBox;
+    private readonly StatusBarService _statusBarService;
     private string? _pendingUpdateVersion;
     private const int MinimumWindowWidth = 780;
     private const int MinimumWindowHeight = 600;
@@ -57,7 +59,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Keys match regardless of case; Waterfox and LibreWolf share a glyph that is not a font icon.
     /// </summary>
-    private readonly Dictionary<string, (string Glyph, bool IsFontIcon)> _browserGlyphMap = new(StringComparer.OrdinalIgnoreCase)
+    private readonly Dictionary<string, (string glyph, bool usesFa)> _browserGlyphMap = new(StringComparer.OrdinalIgnoreCase)
     {
         ["Firefox"] = ("\uF269", true),
         ["Chrome"] = ("\uF268", true),
@@ -85,6 +87,9 @@ public sealed partial class MainWindow : Window
             throw;
         }
 
+        _msgBox = new MessageBoxService(this);
+        _statusBarService = new StatusBarService(this);
+
         var iconPath = Path.Combine(AppContext.BaseDirectory, "Assets", "app.ico");
         if (File.Exists(iconPath))
         {
@@ -107,7 +112,7 @@ public sealed partial class MainWindow : Window
             ApplyWindowBounds();
             // Not awaited: the install prompt runs alongside the rest of start-up, which continues
             // while the dialog is pending.
-            _ = PromptPortableInstallAsync();
+            _ = CheckPortableModeAsync();
             // Profiles are loaded with the current settings, so settings must be loaded first.
             _profileService.Load(_settings);
             ApplySettings();

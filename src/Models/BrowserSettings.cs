@@ -37,12 +37,12 @@ namespace WebPilot.Models
         public string WingetId              { get; set; } = string.Empty;
 
         /// <summary>
-        /// For Firefox-family browsers ("-profile $"), the user folder holding profiles.ini and the
-        /// Profiles folder; null for other browsers.
+        /// For Firefox-family browsers ("-profile $"), the Mozilla-style Profiles folder, whose
+        /// parent is the browser's own user folder; null for other browsers.
         /// </summary>
         public string? MozillaDir =>
             Arguments.StartsWith("-profile", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(ProfilesFolder)
-                ? Path.GetDirectoryName(ProfilesFolder.TrimEnd('\\', '/'))
+                ? ProfilesFolder
                 : null;
     }
 }

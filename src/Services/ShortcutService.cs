@@ -325,7 +325,7 @@ public static class ShortcutService
     // Helpers
     // -------------------------------------------------------------------------
 
-    private static string? ExtractUrlFromShortcut(DesktopShortcutInfo shortcut)
+    public static string? ExtractUrlFromShortcut(DesktopShortcutInfo shortcut)
     {
         if (!string.IsNullOrWhiteSpace(shortcut.TargetPath))
         {

@@ -67,7 +67,7 @@ public class ShortcutAndInstallTests
 
         var listed = ShortcutService.ListBrowserProfilesWithShortcutCount(waterfox);
 
-        Assert.Equal(Path.GetDirectoryName(profiles), waterfox.MozillaDir);
+        Assert.Equal(profiles, waterfox.MozillaDir);
         Assert.Equal(("default-release", Path.Combine(profiles, "k3j.default-release"), 0), Assert.Single(listed));
         Assert.Null(new BrowserSettings { Arguments = "--user-data-dir=$", ProfilesFolder = profiles }.MozillaDir);
     }
