@@ -8,7 +8,6 @@ namespace WebPilot.Models;
 public class ShortcutItem
 {
     public DesktopShortcutInfo Shortcut { get; init; } = new();
-    public string ProfileName { get; init; } = string.Empty;
 
     /// <summary>
     /// The shortcuts of <paramref name="folder"/> (the Desktop when null) that launch one of the
@@ -24,7 +23,7 @@ public class ShortcutItem
             .ToList();
         return profiles
             .SelectMany(p => shortcuts.Where(s => ShortcutService.LaunchesProfile(s, p.profilePath))
-                .Select(s => new ShortcutItem { Shortcut = s, ProfileName = p.displayName }))
+                .Select(s => new ShortcutItem { Shortcut = s }))
             .ToList();
     }
 }
