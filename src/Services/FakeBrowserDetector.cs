@@ -257,10 +257,11 @@ public static class FakeBrowserDetector
                     if (File.Exists(fullPath))
                     {
                         yield return definition;
-                        yield break;
+                        goto NextDefinition;
                     }
                 }
             }
+        NextDefinition:;
         }
     }
 }

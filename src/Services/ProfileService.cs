@@ -16,6 +16,8 @@ public class ProfileService
     private readonly ProfileMetadataService _metadataService = new();
     /// <summary>Liste maître des profils — source de vérité unique.</summary>
     private readonly List<Profile> _profiles = [];
+    /// <summary>Réglages donnés au dernier Load, repris par RefreshView quand il n'en reçoit pas.</summary>
+    private AppSettings? _settings;
 
     public ObservableCollection<Profile> Profiles { get; } = [];
 
@@ -32,6 +34,7 @@ public class ProfileService
     /// </summary>
     public void Load(AppSettings? settings = null)
     {
+        _settings = settings;
         _metadataService.Load();
 
         if (File.Exists(_profilesFile))
@@ -166,11 +169,12 @@ public class ProfileService
 
     /// <summary>
     /// Reconciliation runs here as well as in Load, so Add and Remove also refresh the
-    /// missing-folder flags. When settings is null, FindBrowserSettings returns null and every
-    /// profile is flagged BrowserMissing.
+    /// missing-folder flags. When settings is null, the settings given to the last Load are used;
+    /// without any, FindBrowserSettings returns null and every profile is flagged BrowserMissing.
     /// </summary>
     public void RefreshView(AppSettings? settings = null)
     {
+        settings ??= _settings;
         ReconcileWithFileSystem(settings);
 
         // Marque les profils dont le navigateur est introuvable avant la projection.

@@ -63,14 +63,15 @@ public class SettingsService
     // This migration rebuilds the Browsers list from those properties.
     private static void MigrateLegacyBrowserSettings(AppSettings settings, string json)
     {
-        // Migration is skipped once any built-in key is present. The match is case-sensitive,
-        // unlike the lookups elsewhere.
-        if (settings.Browsers.Count > 0 &&
-            settings.Browsers.Any(b => b.Key is "Firefox" or "Chrome" or "Edge"))
-            return;
-
         using var doc = JsonDocument.Parse(json);
         var root = doc.RootElement;
+
+        // Migration is skipped once the file's own Browsers list holds any built-in key (without
+        // that list, Browsers only holds the defaults). The match is case-sensitive, unlike the
+        // lookups elsewhere.
+        if (root.TryGetProperty("Browsers", out _) &&
+            settings.Browsers.Any(b => b.Key is "Firefox" or "Chrome" or "Edge"))
+            return;
 
         var migrated = AppSettings.CreateDefaultBrowsers();
         foreach (var b in migrated)

@@ -41,13 +41,13 @@ public sealed class UpdateService : IDisposable
             if (info != null)
             {
                 LastError = null;
-                return info;
+                return IsNewerThanRunning(info.Version) ? info : null;
             }
 
             info = await TryGetXmlUpdateAsync(cancellationToken);
             if (info != null)
                 LastError = null;
-            return info;
+            return info != null && IsNewerThanRunning(info.Version) ? info : null;
         }
         catch (Exception ex)
         {
@@ -435,10 +435,11 @@ public sealed class UpdateService : IDisposable
         if (!File.Exists(PendingUpdateFile))
             return null;
         var pending = File.ReadAllText(PendingUpdateFile).Trim();
-        return Version.TryParse(pending, out var pendingVersion) && pendingVersion > Version.Parse(AppConstants.AppVersion)
-            ? pending
-            : null;
+        return IsNewerThanRunning(pending) ? pending : null;
     }
+
+    private static bool IsNewerThanRunning(string version) =>
+        Version.TryParse(version, out var found) && found > Version.Parse(AppConstants.AppVersion);
 
     public static bool IsUpdatePending() => File.Exists(PendingUpdateFile);
 

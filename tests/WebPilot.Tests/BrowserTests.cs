@@ -64,26 +64,18 @@ public class BrowserTests
     }
 
     [Fact]
-    public void Look_alike_browser_is_detected_from_its_install_folder()
+    public void Look_alike_browsers_are_detected_from_their_install_folders()
     {
-        var slimjet = FakeBrowserDetector.Definitions.Single(d => d.Key == "SlimjetBrowser");
-        var folder = slimjet.InstallPaths.First(p => p.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)));
-        var created = !Directory.Exists(folder);
-        Directory.CreateDirectory(folder);
-        try
+        var installed = FakeBrowserDetector.Definitions.Where(d => d.Key is "CentBrowser" or "SlimjetBrowser").ToList();
+        Assert.Empty(FakeBrowserDetector.DetectInstalled());
+        foreach (var definition in installed)
         {
-            Assert.DoesNotContain(slimjet, FakeBrowserDetector.DetectInstalled());
-            File.WriteAllText(Path.Combine(folder, slimjet.ExecutableNames[0]), "");
+            var folder = definition.InstallPaths.First(p => p.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, definition.ExecutableNames[0]), "");
+        }
 
-            var detected = Assert.Single(FakeBrowserDetector.DetectInstalled());
-            Assert.Equal("FlashPeak.Slimjet", detected.WingetId);
-        }
-        finally
-        {
-            File.Delete(Path.Combine(folder, slimjet.ExecutableNames[0]));
-            if (created)
-                Directory.Delete(folder);
-        }
+        Assert.Equal(installed, FakeBrowserDetector.DetectInstalled());
     }
 
     /// <summary>An executable whose version info says 2.9.3: xunit's own assembly.</summary>

@@ -30,7 +30,7 @@ public class SettingsAndProfilesTests
     {
         ApplicationEnvironment.EnsureDataFolderExists();
         File.WriteAllText(ApplicationEnvironment.SettingsFile,
-            """{ "Browsers": [], "FirefoxExecutable": "ff.exe", "FirefoxArguments": "-P $", "ChromePath": "C:\\Chrome" }""");
+            """{ "FirefoxExecutable": "ff.exe", "FirefoxArguments": "-P $", "ChromePath": "C:\\Chrome" }""");
 
         var settings = new SettingsService().Load();
 
@@ -47,11 +47,17 @@ public class SettingsAndProfilesTests
     public void Profiles_added_and_saved_keep_their_labels_through_the_metadata_file()
     {
         var folder = Scratch.NewFolder();
+        var settings = new AppSettings();
+        var firefox = settings.Browsers.Single(b => b.Key == "Firefox");
+        firefox.InstallPath = Scratch.NewFolder();
+        File.WriteAllText(Path.Combine(firefox.InstallPath, firefox.ExecutableName), "");
         var service = new ProfileService();
-        service.Load();
+        service.Load(settings);
         var work = new Profile { Name = "Travail", Category = "Pro", BrowserKey = "Firefox", ProfilePath = folder, IsPinned = true, IconIndex = 4 };
         var spare = new Profile { Name = "Jetable", Category = "Divers", ProfilePath = "absent" };
         service.Add(work);
+        // Add refreshes the view with the settings given to Load.
+        Assert.False(work.BrowserMissing);
         service.Add(spare);
         service.Remove(spare);
         service.Save();

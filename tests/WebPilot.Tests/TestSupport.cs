@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Runtime.CompilerServices;
 using WebPilot.Services;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -7,8 +8,8 @@ using WebPilot.Services;
 namespace WebPilot.Tests;
 
 /// <summary>
-/// Every test shares the app's real data folders (BUILD-NOTES.md, "Tests here"): they are set aside
-/// before the first test and put back, as they were, after the last.
+/// Every test shares the app's real data folders: they are set aside before the first test and put
+/// back, as they were, after the last.
 /// </summary>
 [CollectionDefinition(Name)]
 public sealed class AppDataCollection : ICollectionFixture<AppDataFolders>
@@ -21,11 +22,14 @@ public sealed class AppDataFolders : IDisposable
     private readonly string[] _folders =
     [
         ApplicationEnvironment.BaseDataFolder,
-        Path.GetDirectoryName(ShortcutIconService.OutputFolder)!
+        ShortcutIconService.OutputFolder
     ];
 
     public AppDataFolders()
     {
+        // A killed run leaves its backup behind: put it back first.
+        foreach (var folder in _folders.Where(f => Directory.Exists(f + ".tests-backup")))
+            PutBack(folder);
         foreach (var folder in _folders.Where(Directory.Exists))
             Directory.Move(folder, folder + ".tests-backup");
     }
@@ -33,12 +37,15 @@ public sealed class AppDataFolders : IDisposable
     public void Dispose()
     {
         foreach (var folder in _folders)
-        {
-            if (Directory.Exists(folder))
-                Directory.Delete(folder, true);
-            if (Directory.Exists(folder + ".tests-backup"))
-                Directory.Move(folder + ".tests-backup", folder);
-        }
+            PutBack(folder);
+    }
+
+    private static void PutBack(string folder)
+    {
+        if (Directory.Exists(folder))
+            Directory.Delete(folder, true);
+        if (Directory.Exists(folder + ".tests-backup"))
+            Directory.Move(folder + ".tests-backup", folder);
     }
 
     /// <summary>Empties the data folders between tests.</summary>
@@ -52,6 +59,12 @@ public sealed class AppDataFolders : IDisposable
 
 public static class Scratch
 {
+    /// <summary>
+    /// Points LocalApplicationData (XDG_DATA_HOME) at a scratch folder before any app type is touched.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void UseScratchLocalApplicationData() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", NewFolder());
+
     public static string NewFolder()
     {
         var path = Path.Combine(Path.GetTempPath(), "webpilot-tests", Guid.NewGuid().ToString("N"));

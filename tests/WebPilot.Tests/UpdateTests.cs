@@ -27,6 +27,11 @@ public class UpdateTests
         Assert.NotNull(info);
         Assert.Equal(("2.0.0.1", "https://x/app.zip", "AB", true, "Corrections"), (info.Version, info.ZipUrl, info.Hash, info.Mandatory, info.Changelog));
         Assert.Null(service.LastError);
+
+        // The version already running is no update.
+        server.Add("update.json", $$"""{ "Version": "{{AppConstants.AppVersion}}", "ZipUrl": "https://x/app.zip" }""");
+        Assert.Null(await service.CheckForUpdateAsync());
+        Assert.Null(service.LastError);
     }
 
     [Fact]
