@@ -13,6 +13,21 @@ namespace WebPilot;
 public sealed partial class MainWindow : Window
 {
     /// <summary>
+    /// Waits for the window content to be loaded (it has a XamlRoot only then), then runs the
+    /// portable-mode check once.
+    /// </summary>
+    private async Task PromptPortableInstallAsync()
+    {
+        if (!MainLayout.IsLoaded)
+        {
+            var loaded = new TaskCompletionSource();
+            MainLayout.Loaded += (_, _) => loaded.TrySetResult();
+            await loaded.Task;
+        }
+        await CheckPortableModeAsync();
+    }
+
+    /// <summary>
     /// Only runs in portable mode, and only once the window content has a XamlRoot. Without a
     /// XamlRoot the check is skipped entirely and no dialog is shown.
     /// </summary>

@@ -112,7 +112,7 @@ public sealed partial class MainWindow : Window
             ApplyWindowBounds();
             // Not awaited: the install prompt runs alongside the rest of start-up, which continues
             // while the dialog is pending.
-            _ = CheckPortableModeAsync();
+            _ = PromptPortableInstallAsync();
             // Profiles are loaded with the current settings, so settings must be loaded first.
             _profileService.Load(_settings);
             ApplySettings();

@@ -39,9 +39,12 @@ public class BrowserUpdateService
     /// <summary>Démarre la vérification en arrière-plan (différée de 2 min par défaut). Fire & forget.</summary>
     public void Start(TimeSpan? initialDelay = null)
     {
-        // Exceptions, including those from the delay, are logged inside the task, so the discarded
-        // task never carries an unobserved fault.
-        _ = Task.Run(async () =>
+        // The check continues on the caller's (UI) synchronisation context, so the callbacks may
+        // touch the window. Exceptions, including those from the delay, are logged inside the task,
+        // so the discarded task never carries an unobserved fault.
+        _ = RunDelayedAsync();
+
+        async Task RunDelayedAsync()
         {
             try
             {
@@ -52,7 +55,7 @@ public class BrowserUpdateService
             {
                 LogService.Exception(ex, "BrowserUpdateService.Start");
             }
-        });
+        }
     }
 
     /// <summary>Lance la vérification si elle est due selon la fréquence configurée.</summary>

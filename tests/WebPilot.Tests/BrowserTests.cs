@@ -98,12 +98,21 @@ public class BrowserTests
             InstalledBrowser("Chrome", "chrome.exe", server.BaseUrl + "chrome.json", "versions[0].version"),
             InstalledBrowser("Edge", "msedge.exe", server.BaseUrl + "missing.json", "x")];
         var confirmations = new List<string>();
+        var confirmedOn = new TaskCompletionSource<SynchronizationContext?>();
+        var previous = SynchronizationContext.Current;
+        var window = new WindowContext();
 
-        await new BrowserUpdateService(settings, new SettingsService(), confirmCallback: (_, message) =>
+        // Started as the window starts it, from its own thread's context.
+        SynchronizationContext.SetSynchronizationContext(window);
+        new BrowserUpdateService(settings, new SettingsService(), confirmCallback: (_, message) =>
         {
             confirmations.Add(message);
+            confirmedOn.SetResult(SynchronizationContext.Current);
             return Task.FromResult(false);
-        }).RunAsync();
+        }).Start(TimeSpan.Zero);
+        SynchronizationContext.SetSynchronizationContext(previous);
+
+        Assert.Same(window, await confirmedOn.Task.WaitAsync(TimeSpan.FromSeconds(10)));
 
         var firefox = settings.BrowserVersionCheckResults["Firefox"];
         Assert.Equal(("2.9.3", "133.0.3", false), (firefox.InstalledVersion, firefox.OnlineVersion, firefox.IsUpToDate));
@@ -111,6 +120,16 @@ public class BrowserTests
         Assert.NotNull(settings.BrowserVersionCheckResults["Edge"].ErrorMessage);
         Assert.Contains("Firefox : 2.9.3 -> 133.0.3", Assert.Single(confirmations));
         Assert.NotNull(new SettingsService().Load().BrowserUpdateCheckLastDate);
+    }
+
+    /// <summary>Stands in for the window thread's context: each posted callback runs with it as current.</summary>
+    private sealed class WindowContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback callback, object? state) => ThreadPool.QueueUserWorkItem(_ =>
+        {
+            SetSynchronizationContext(this);
+            callback(state);
+        });
     }
 
     [Fact]
