@@ -123,6 +123,9 @@ namespace WebPilot
                 // A null homepage makes the report print "Inconnue" rather than a stale value.
                 _currentHomepage = null;
                 HomepageText.Text = "Erreur de lecture : " + ex.Message;
+                // Nothing from the previous profile stays listed, reported or toggled.
+                Extensions.Clear();
+                PopulateCategoryFilter();
             }
         }
 

@@ -135,7 +135,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Persiste position, taille et état maximisé dans les préférences.</summary>
-    private async void SaveWindowBounds()
+    private void SaveWindowBounds()
     {
         // Only the restored geometry is stored; while maximized the previous normal bounds are
         // kept, so the window reopens at its old size and is then maximized again.
@@ -160,7 +160,8 @@ public sealed partial class MainWindow : Window
                 _settings.WindowHeight = size.Height;
             }
 
-            await _settingsService.SaveAsync(_settings);
+            // Written synchronously: on a real close the process ends right after this returns.
+            _settingsService.Save(_settings);
         }
         catch (Exception ex)
         {

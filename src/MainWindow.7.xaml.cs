@@ -60,7 +60,7 @@ public sealed partial class MainWindow : Window
             // The proposed folder stays in the same form as the source: beside it for rooted
             // paths, inside the profiles folder for relative ones.
             var root = Path.IsPathRooted(source.ProfilePath)
-                ? Path.GetDirectoryName(sourceFullPath)!
+                ? Path.GetDirectoryName(sourceFullPath.TrimEnd(Path.DirectorySeparatorChar))!
                 : victim.ProfilesFolder;
             var newFullPath = Path.Combine(root, baseName);
             var n = 2;

@@ -134,7 +134,7 @@ public sealed partial class MainWindow
         if (btn.Tag is not FakeBrowserDetector.FakeBrowserDefinition browser) return;
 
         var res = await _msgBox.ShowAsync($"Êtes-vous certain de vouloir désinstaller {browser.Name} ?", "Désinstallation du faux navigateur", MsgBoxStyle.YesNo);
-        if (res is MsgBoxResult r && r != MsgBoxResult.Yes)
+        if (res is not MsgBoxResult r || r != MsgBoxResult.Yes)
         {
             return;
         }

@@ -215,7 +215,7 @@ public sealed partial class MainWindow
     /// </summary>
     private async Task<(bool Success, bool Updated)> UpdateCatalogAsync()
     {
-        var url = _settings.UpdateUrl?.Trim().TrimEnd('/') ?? "https://logiciels.milano.fr/WebPilot";
+        var url = string.IsNullOrWhiteSpace(_settings.UpdateUrl) ? "https://logiciels.milano.fr/WebPilot" : _settings.UpdateUrl.Trim().TrimEnd('/');
         (bool Success, bool Updated) result = await ShortcutCatalogService.UpdateCatalogAsync($"{url}/liste.xml");
         // The version text is refreshed whether or not the download succeeded.
         UpdateAboutCatalogStatus();
@@ -252,7 +252,7 @@ public sealed partial class MainWindow
 
     private void UpdateAboutRuntimeMetrics()
     {
-        var process = Process.GetCurrentProcess();
+        using var process = Process.GetCurrentProcess();
         // Both times are local, so the difference is the real elapsed time.
         var uptime = DateTime.Now - process.StartTime;
         // Bytes to mebibytes: 157286400 becomes "150.0 Mo".

@@ -249,8 +249,10 @@ public sealed partial class ProfileEditDialog : UserControl
 
     private void OpenFolderButton_Click(object sender, RoutedEventArgs e)
     {
-        var browserSettings = _settings.Browsers.FirstOrDefault(b => b.Key.Equals(Profile.BrowserKey, StringComparison.OrdinalIgnoreCase))
-                           ?? _settings.CustomBrowsers.FirstOrDefault(b => b.Key.Equals(Profile.BrowserKey, StringComparison.OrdinalIgnoreCase));
+        // The browser chosen in the combo, as GetProfile will store it.
+        var browserTag = (BrowserCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "Firefox";
+        var browserSettings = _settings.Browsers.FirstOrDefault(b => b.Key.Equals(browserTag, StringComparison.OrdinalIgnoreCase))
+                           ?? _settings.CustomBrowsers.FirstOrDefault(b => b.Key.Equals(browserTag, StringComparison.OrdinalIgnoreCase));
         // Only configured browsers can be opened. A key found by neither list does nothing.
         if (browserSettings is null) return;
 

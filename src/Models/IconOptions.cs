@@ -147,7 +147,7 @@ public static class IconOptions
         new(121, "\uF1F6",   "Cloche silence", "Alertes"),
         new(122, "\uF05E",   "Interdit", "Alertes"),
         new(123, "\uF057",   "Croix cercle", "Alertes"),
-        new(124, "\uF06B",   "Bombe", "Alertes"),
+        new(124, "\uF1E2",   "Bombe", "Alertes"),
         new(125, "\uF12A",   "Point exclamation", "Alertes"),
         // Alphabet (126-131)
         new(126, "\uF031",   "Lettre A", "Alphabet"),
@@ -599,8 +599,8 @@ public static class IconOptions
         new(513, "\uF252",   "Sablier fin", "Temps"),
         new(514, "\uF5CD",   "Minuterie", "Temps"),
         // Interrupteurs (515-518)
-        new(515, "\uF204",   "Interrupteur on", "Interrupteurs"),
-        new(516, "\uF205",   "Interrupteur off", "Interrupteurs"),
+        new(515, "\uF205",   "Interrupteur on", "Interrupteurs"),
+        new(516, "\uF204",   "Interrupteur off", "Interrupteurs"),
         new(517, "\uF0FE",   "Plus carré", "Interrupteurs"),
         new(518, "\uF146",   "Moins carré", "Interrupteurs"),
         // Transport (519-526)

@@ -46,7 +46,8 @@ public static class BrowserLauncher
             UseShellExecute = false
         };
 
-        Process.Start(startInfo);
+        // The browser keeps running; only this process's handle on it is released.
+        Process.Start(startInfo)?.Dispose();
     }
 
     private static BrowserSettings? FindBrowserSettings(AppSettings settings, string key)
@@ -61,6 +62,8 @@ public static class BrowserLauncher
         bool launchPrivate,
         string browserKey)
     {
+        // A trailing separator would escape the closing quote of "C:\p\".
+        profilePath = Path.TrimEndingDirectorySeparator(profilePath);
         // An empty template still passes the quoted profile path, even when that path is empty in
         // private mode.
         if (string.IsNullOrWhiteSpace(template))

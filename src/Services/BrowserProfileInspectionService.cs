@@ -268,6 +268,8 @@ public static class BrowserProfileInspectionService
             throw new FileNotFoundException($"Exécutable introuvable : {executablePath}");
         }
 
+        // A trailing separator would escape the closing quote of "C:\p\".
+        profileFullPath = Path.TrimEndingDirectorySeparator(profileFullPath);
         string args;
         if (IsFirefoxBased(browser.Key))
         {
@@ -275,8 +277,9 @@ public static class BrowserProfileInspectionService
         }
         else
         {
-            // The profile path is passed as the user-data directory itself.
-            args = $"--user-data-dir=\"{profileFullPath}\" chrome://extensions/";
+            // The profile folder lives inside the browser's user-data folder, which Chromium takes
+            // with the profile's folder name.
+            args = $"--user-data-dir=\"{Path.GetDirectoryName(profileFullPath)}\" --profile-directory=\"{Path.GetFileName(profileFullPath)}\" chrome://extensions/";
         }
 
         Process.Start(new ProcessStartInfo
@@ -284,7 +287,7 @@ public static class BrowserProfileInspectionService
             FileName = executablePath,
             Arguments = args,
             UseShellExecute = false
-        });
+        })?.Dispose();
     }
 
     private static List<BrowserExtensionInfo> ReadChromiumExtensions(string profileFullPath)

@@ -67,9 +67,10 @@ public static class DialogService
         string content,
         string closeButtonText = "OK")
     {
-        // The result is kept so the finally block releases the semaphore only if this call
-        // actually acquired it.
+        // Without the semaphore another dialog is still up: this message is not shown, so that
+        // dialog and its tracking list are left alone.
         var semaphoreAcquired = await _semaphore.WaitAsync(_timeout);
+        if (!semaphoreAcquired) return;
         try
         {
             // WinUI allows only one ContentDialog open at a time, so anything still tracked is

@@ -589,7 +589,8 @@ public static class ShortcutService
 
         if (!string.IsNullOrWhiteSpace(profilePath))
         {
-            // Un profil est spécifié
+            // Un profil est spécifié ; un séparateur final échapperait le guillemet fermant.
+            profilePath = Path.TrimEndingDirectorySeparator(profilePath);
             if (!string.IsNullOrWhiteSpace(template))
             {
                 // Le placeholder $ du template est remplacé par le chemin du profil entre guillemets.
@@ -630,8 +631,8 @@ public static class ShortcutService
         for (var i = 0; i < tokens.Count; i++)
         {
             // Only the first token containing "$" is removed. For example, "--user-data-dir=$
-            // --new-window" becomes "--new-window".
-            if (tokens[i].Contains('$'))
+            // --new-window" becomes "--new-window". A lone "$" after a flag is left to the fallback.
+            if (tokens[i].Contains('$') && !(tokens[i] == "$" && i > 0 && tokens[i - 1].StartsWith('-')))
             {
                 tokens.RemoveAt(i);
                 return string.Join(" ", tokens).Trim();

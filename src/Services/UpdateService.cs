@@ -177,7 +177,6 @@ public sealed class UpdateService : IDisposable
             try
             {
                 await DownloadAndInstallZipAsync(info.ZipUrl, info.Hash, info.Version, progress, cancellationToken);
-                await TryInstallCatalogFromUpdateAsync(cancellationToken);
                 LastError = null;
                 return true;
             }
@@ -343,6 +342,8 @@ public sealed class UpdateService : IDisposable
             Debug.WriteLine($"[UpdateService] Install directory: {installDir}");
 
             MarkUpdatePending(version);
+            // The catalogue comes first: InstallZipAndRestart ends the process.
+            await TryInstallCatalogFromUpdateAsync(cancellationToken);
             InstallZipAndRestart(tempExtractDir, currentExePath);
             progress?.Report(90);
         }

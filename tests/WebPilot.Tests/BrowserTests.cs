@@ -39,7 +39,7 @@ public class BrowserTests
     }
 
     [Fact]
-    public void Chromium_profile_startup_pages_win_and_extensions_can_be_toggled()
+    public async Task Chromium_profile_startup_pages_win_and_extensions_can_be_toggled()
     {
         var profile = Scratch.NewFolder();
         File.WriteAllText(Path.Combine(profile, "Preferences"), """
@@ -61,6 +61,14 @@ public class BrowserTests
 
         Assert.False(BrowserProfileInspectionService.ReadExtensions("Chrome", profile).Single(e => e.Id == "abc").Enabled);
         Assert.Equal("Nouvel onglet (par défaut)", BrowserProfileInspectionService.ReadHomepage("Chrome", profile));
+
+        // The extension manager opens this profile inside its user-data folder.
+        var install = Scratch.NewFolder();
+        var argsFile = Path.Combine(install, "args.txt");
+        Scratch.WriteScript(install, "chrome-stand-in", $"printf '%s\\n' \"$@\" > '{argsFile}'");
+        BrowserProfileInspectionService.OpenExtensionManager(new BrowserSettings { Key = "Chrome", ExecutableName = "chrome-stand-in", InstallPath = install }, profile);
+        Assert.Equal($"--user-data-dir={Path.GetDirectoryName(profile)}\n--profile-directory={Path.GetFileName(profile)}\nchrome://extensions/",
+            await Scratch.WaitForFileAsync(argsFile));
     }
 
     [Fact]
