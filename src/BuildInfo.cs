@@ -24,6 +24,5 @@ namespace WebPilot
         public static string BuildRuntimeVersion => _metadata.GetValueOrDefault("BuildRuntimeVersion", "");
         public static string BuildConfiguration => _metadata.GetValueOrDefault("BuildConfiguration", "");
         public static string RuntimeIdentifier => _metadata.GetValueOrDefault("RuntimeIdentifier", "");
-        public static string ProductVersion => VersionInfo.Version;
     }
 }

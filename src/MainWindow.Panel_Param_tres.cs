@@ -150,7 +150,7 @@ public sealed partial class MainWindow
         _aboutPagePopulated = true;
 
         AboutProductName.Text = "WebPilot";
-        AppVersionText.Text = $"Version {BuildInfo.ProductVersion}";
+        AppVersionText.Text = $"Version {VersionInfo.Version}";
 
         // Data path
         AboutDataPathText.Text = UpdateService.AppDataFolder;

@@ -119,7 +119,7 @@ public sealed partial class MainWindow : Window
             RefreshGroupedProfiles();
             ApplyViewMode(_settings.ViewMode);
             UpdateStatus();
-            AppVersionText.Text = $"v{VersionInfo.Display}";
+            AppVersionText.Text = $"v{VersionInfo.Version}";
             if (_settings.CalculateFolderSizes)
             {
                 _ = CalculateFolderSizesAsync();

@@ -12,5 +12,4 @@ public static class VersionInfo
     /// </summary>
     public const string Version = "1.0.0.297";
     public const string ProductName = "WebPilot";
-    public static string Display => Version;
 }
