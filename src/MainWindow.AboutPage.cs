@@ -14,7 +14,6 @@ using WebPilot.Services;
 
 namespace WebPilot;
 
-// ---------- Paramètres ----------
 public sealed partial class MainWindow
 {
     // ========================================================================
