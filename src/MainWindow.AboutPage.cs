@@ -215,7 +215,7 @@ public sealed partial class MainWindow
     private async Task<(bool Success, bool Updated)> UpdateCatalogAsync()
     {
         var url = string.IsNullOrWhiteSpace(_settings.UpdateUrl) ? "https://logiciels.milano.fr/WebPilot" : _settings.UpdateUrl.Trim().TrimEnd('/');
-        (bool Success, bool Updated) result = await ShortcutCatalogService.UpdateCatalogAsync($"{url}/liste.xml");
+        var result = await ShortcutCatalogService.UpdateCatalogAsync($"{url}/liste.xml");
         // The version text is refreshed whether or not the download succeeded.
         UpdateAboutCatalogStatus();
 

@@ -119,7 +119,7 @@ public sealed partial class MainWindow : Window
 
         // Fonts Font Awesome
         var faBrands = (FontFamily)Application.Current.Resources["FontAwesomeBrands"];
-        var segmDl2  = new FontFamily("Segoe MDL2 Assets");
+        var segoeMdl2 = new FontFamily("Segoe MDL2 Assets");
 
         // Built-in browsers come first, then custom ones. Cards are keyed by browser.Key, so two
         // entries sharing a key leave only the last card in _softwareCards while both stay in the
@@ -128,7 +128,7 @@ public sealed partial class MainWindow : Window
 
         foreach (var browser in allBrowsers)
         {
-            var card = CreateSoftwareCard(browser, faBrands, segmDl2);
+            var card = CreateSoftwareCard(browser, faBrands, segoeMdl2);
             SoftwaresListPanel.Children.Add(card);
             _softwareCards[browser.Key] = card;
         }
@@ -144,7 +144,7 @@ public sealed partial class MainWindow : Window
     /// The card's Tag holds the BrowserSettings, and tapping the card selects it. The install state
     /// is computed once here, and UpdateSoftwareCard refreshes path and badge later.
     /// </summary>
-    private Border CreateSoftwareCard(BrowserSettings browser, FontFamily faBrands, FontFamily segmDl2)
+    private Border CreateSoftwareCard(BrowserSettings browser, FontFamily faBrands, FontFamily segoeMdl2)
     {
         string? path    = browser.ResolveInstallPath();
         bool installed  = path is not null;
@@ -167,7 +167,7 @@ public sealed partial class MainWindow : Window
         // Glyphe FA
         var glyph = new TextBlock
         {
-            FontFamily          = glyphInfo.usesFa ? faBrands : segmDl2,
+            FontFamily          = glyphInfo.usesFa ? faBrands : segoeMdl2,
             Text                = glyphInfo.glyph ?? "\uE909",
             FontSize            = 20,
             VerticalAlignment   = VerticalAlignment.Center,
@@ -235,7 +235,7 @@ public sealed partial class MainWindow : Window
         _browserGlyphMap.TryGetValue(browser.Key, out var glyphInfo);
 
         var faBrands = (FontFamily)Application.Current.Resources["FontAwesomeBrands"];
-        var segmDl2  = new FontFamily("Segoe MDL2 Assets");
+        var segoeMdl2 = new FontFamily("Segoe MDL2 Assets");
 
         // ── Header ────────────────────────────────────────────────────────────
         var header = new Grid { ColumnSpacing = 12 };
@@ -245,7 +245,7 @@ public sealed partial class MainWindow : Window
 
         var iconText = new TextBlock
         {
-            FontFamily        = glyphInfo.usesFa ? faBrands : segmDl2,
+            FontFamily        = glyphInfo.usesFa ? faBrands : segoeMdl2,
             Text              = glyphInfo.glyph ?? "\uE909",
             FontSize          = 28,
             VerticalAlignment = VerticalAlignment.Center,

@@ -34,21 +34,21 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private async Task DuplicateProfileAsync(Profile source)
     {
-        var victimSettings = _settings.Browsers
+        var browserSettings = _settings.Browsers
             .Concat(_settings.CustomBrowsers)
             .FirstOrDefault(b => b.Key.Equals(source.BrowserKey, StringComparison.OrdinalIgnoreCase));
         // When the key matches neither built-in nor custom settings, the lookup falls back to the
         // static definition and then to Firefox, so the profiles folder is never null here.
-        var victim = victimSettings is null
+        var browser = browserSettings is null
             ? (Browser.GetByKey(source.BrowserKey) ?? Browser.Firefox)
-            : Browser.FromSettings(victimSettings);
+            : Browser.FromSettings(browserSettings);
 
         // Relative profile paths are resolved against the browser's profiles folder; an empty path
         // yields null and skips all folder work below.
         var sourceFullPath = string.IsNullOrWhiteSpace(source.ProfilePath) ? null
             : Path.IsPathRooted(source.ProfilePath)
                 ? source.ProfilePath
-                : Path.Combine(victim.ProfilesFolder, source.ProfilePath);
+                : Path.Combine(browser.ProfilesFolder, source.ProfilePath);
 
         var clone = source.Clone();
 
@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window
             // paths, inside the profiles folder for relative ones.
             var root = Path.IsPathRooted(source.ProfilePath)
                 ? Path.GetDirectoryName(sourceFullPath.TrimEnd(Path.DirectorySeparatorChar))!
-                : victim.ProfilesFolder;
+                : browser.ProfilesFolder;
             var newFullPath = Path.Combine(root, baseName);
             var n = 2;
             // The suffix starts at 2, so candidates run "work_copie", "work_copie2", "work_copie3"
@@ -98,7 +98,7 @@ public sealed partial class MainWindow : Window
         {
             var destFullPath = Path.IsPathRooted(newProfile.ProfilePath)
                 ? newProfile.ProfilePath
-                : Path.Combine(victim.ProfilesFolder, newProfile.ProfilePath);
+                : Path.Combine(browser.ProfilesFolder, newProfile.ProfilePath);
 
             // Both paths are normalised and compared case-insensitively so that "..\x" or a
             // trailing separator cannot make the copy target its own source.

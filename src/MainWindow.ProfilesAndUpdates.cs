@@ -23,10 +23,8 @@ using WebPilot.Services;
 using Microsoft.UI.Xaml;
 using Windows.System;
 using System.Linq;
-using System.Drawing;
 using Windows.UI;
 using ColorHelper = Microsoft.UI.ColorHelper;
-using WebColorMix = Microsoft.UI.ColorHelper;
 
 namespace WebPilot;
 

@@ -133,8 +133,8 @@ namespace WebPilot.Services
         /// écriture dans le cache. Un seul checksum invalide suffit à annuler la mise à jour.
         /// </summary>
         /// <param name="url">URL du liste.xml distant (le manifeste et les zips sont déduits du même dossier).</param>
-        /// <returns>Tuple (OperationReussie, MiseAJourEffectuee)</returns>
-        public static async Task<(bool Succes, bool MajEffectuee)> UpdateCatalogAsync(string url)
+        /// <returns>Tuple (Success : opération réussie, Updated : mise à jour effectuée)</returns>
+        public static async Task<(bool Success, bool Updated)> UpdateCatalogAsync(string url)
         {
             // Cleared first so a successful run never leaves an earlier error behind.
             LastError = null;
