@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window
         });
         headerStack.Children.Add(new TextBlock
         {
-            Text                = "Version 1.0.0.297",
+            Text                = $"Version {VersionInfo.Version}",
             HorizontalAlignment = HorizontalAlignment.Center,
             Opacity             = 0.7
         });
@@ -134,7 +134,7 @@ public sealed partial class MainWindow : Window
             footer.Children.Add(new Image
             {
                 Source            = new BitmapImage(new Uri(makerLogo)),
-                Height            = CompactToolbarButtonWidth,
+                Height            = 40,
                 VerticalAlignment = VerticalAlignment.Center
             });
         }

@@ -36,7 +36,7 @@ public sealed partial class MainWindow : Window
     private const double MinimumSearchWidth = 120;
     private const double FilterToolbarFixedWidth = 162;
     /// <summary>
-    /// Guard flag, presumably set while the window is being resized back to the minimum so the
+    /// Guard flag, set while the window is being resized back to the minimum so the
     /// resulting Changed event is not handled again.
     /// </summary>
     private bool _isEnforcingMinimumWindowSize;
