@@ -57,8 +57,8 @@ public sealed partial class MainWindow : Window
         // The tab is persisted on every navigation, and the save is not awaited, so a failed write
         // goes unnoticed here.
         _currentPage = tag;
-               _settings.LastOpenedTab = tag;
-               _ = _settingsService.SaveAsync(_settings);
+        _settings.LastOpenedTab = tag;
+        _ = _settingsService.SaveAsync(_settings);
         UpdateStatus();
         if (tag == "Settings")
         {

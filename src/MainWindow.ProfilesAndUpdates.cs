@@ -485,8 +485,7 @@ public sealed partial class MainWindow : Window
 
     private async void DeleteButton_Click(object sender, RoutedEventArgs e)
     {
-        object? selected = ProfilesGridView.SelectedItem;
-        if (selected is Profile profile && Content?.XamlRoot is not null)
+        if (ProfilesGridView.SelectedItem is Profile profile && Content?.XamlRoot is not null)
         {
             var result = await DialogService.ShowConfirmationAsync(
                 Content.XamlRoot,

@@ -283,7 +283,7 @@ public sealed partial class MainWindow : Window
                                                StringComparison.OrdinalIgnoreCase));
         // Falls back to the "All" item, always at index 0, when the remembered tag no longer
         // matches an enabled browser, e.g. after a custom browser was disabled or removed.
-        BrowserFilterCombo.SelectedItem = restored ?? (object?)BrowserFilterCombo.Items[0];
+        BrowserFilterCombo.SelectedItem = restored ?? BrowserFilterCombo.Items[0];
     }
 
     private void PopulateCategoryFilterCombo()
@@ -318,7 +318,7 @@ public sealed partial class MainWindow : Window
                                                StringComparison.OrdinalIgnoreCase));
         // If the remembered category no longer exists among the profiles, the selection falls back
         // to "All" at index 0.
-        CategoryFilterCombo.SelectedItem = restored ?? (object?)CategoryFilterCombo.Items[0];
+        CategoryFilterCombo.SelectedItem = restored ?? CategoryFilterCombo.Items[0];
     }
 
     private async void CategoryFilterCombo_SelectionChanged(object sender,

@@ -219,8 +219,7 @@ public sealed partial class SettingsPage : UserControl
             };
             // The toggle writes straight into the browser object in Settings. The change applies
             // without waiting for GetUpdatedSettings.
-            var captured = browser;
-            toggle.Toggled += (_, _) => { captured.IsEnabled = toggle.IsOn; };
+            toggle.Toggled += (_, _) => { browser.IsEnabled = toggle.IsOn; };
             Grid.SetColumn(toggle, 3);
 
             grid.Children.Add(mdl2Icon);
