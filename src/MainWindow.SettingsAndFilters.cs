@@ -452,21 +452,21 @@ public sealed partial class MainWindow : Window
         if (ProfilesGridView.SelectedItem is not Profile profile) return;
         try
         {
-            var bs = _settings.Browsers
+            var browserSettings = _settings.Browsers
                 .Concat(_settings.CustomBrowsers)
                 .FirstOrDefault(b => b.Key.Equals(profile.BrowserKey, StringComparison.OrdinalIgnoreCase));
             // Configured browsers, built-in or custom, take precedence; an unknown key falls back
             // to the built-in lookup and finally to Firefox.
-            var b = bs is null
+            var browser = browserSettings is null
                 ? (Browser.GetByKey(profile.BrowserKey) ?? Browser.Firefox)
-                : Browser.FromSettings(bs);
+                : Browser.FromSettings(browserSettings);
             // An empty ProfilePath opens the browser's profiles folder; a relative one is resolved
             // under it, e.g. "abc.default" becomes ProfilesFolder\abc.default.
             string dir  = string.IsNullOrEmpty(profile.ProfilePath)
-                ? b.ProfilesFolder
+                ? browser.ProfilesFolder
                 : Path.IsPathRooted(profile.ProfilePath)
                     ? profile.ProfilePath
-                    : Path.Combine(b.ProfilesFolder, profile.ProfilePath);
+                    : Path.Combine(browser.ProfilesFolder, profile.ProfilePath);
 
             if (Directory.Exists(dir))
                 Process.Start(new ProcessStartInfo { FileName = dir, UseShellExecute = true });

@@ -35,8 +35,8 @@ public static class DesktopWallpaperService
     /// </summary>
     public static string? GetWallpaperPreviewPath(int width = 192, int height = 192)
     {
-        var wps = GetWallpaperPath();
-        if (string.IsNullOrWhiteSpace(wps) || !File.Exists(wps)) return null;
+        var wallpaperPath = GetWallpaperPath();
+        if (string.IsNullOrWhiteSpace(wallpaperPath) || !File.Exists(wallpaperPath)) return null;
 
         try
         {
@@ -45,7 +45,7 @@ public static class DesktopWallpaperService
             // can exist side by side.
             var outPath = Path.Combine(CacheFolder, $"wallpaper_preview_{width}x{height}.png");
 
-            using var original = new Bitmap(wps);
+            using var original = new Bitmap(wallpaperPath);
             using var preview = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             using (var g = Graphics.FromImage(preview))
             {
