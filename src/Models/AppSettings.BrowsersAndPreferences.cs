@@ -226,7 +226,7 @@ namespace WebPilot.Models
         public int WindowY      { get; set; } = -1;
         public int WindowWidth  { get; set; } = 1200;
         public int WindowHeight { get; set; } = 800;
-        public string ViewMode { get; set; } = "Mosaic"; // "Mosaic" ou "List"
+        public string ViewMode { get; set; } = "Mosaic"; // "Mosaic", "LargeIcons" ou "List"
 
         // Filtres persistés
         public string SelectedBrowserFilter { get; set; } = "All"; // "All" = tous navigateurs
@@ -240,8 +240,8 @@ namespace WebPilot.Models
         /// </summary>
         public List<string> CategoryOrder { get; set; } = [];
         /// <summary>
-        /// One of "Name", "Size", "Date" or "Category".
+        /// One of "Name", "LastUsed", "Notes" or "Size".
         /// </summary>
-        public string ProfileSortBy { get; set; } = "Name"; // "Name", "Size", "Date", "Category"
+        public string ProfileSortBy { get; set; } = "Name"; // "Name", "LastUsed", "Notes", "Size"
     }
 }
