@@ -158,12 +158,6 @@ public sealed partial class MainWindow : Window
     // ══════════════════════════════════════════════════════════════════════
 
     /// <summary>
-    /// Creates a .lnk shortcut at <paramref name="targetPath"/> pointing to WebPilot.exe.
-    /// Icon is taken from Assets\app.ico if present, otherwise from the exe itself.
-    /// </summary>
-    private static void CreateShortcutFile(string targetPath) => CreateAppShortcut(targetPath);
-
-    /// <summary>
     /// Crée un fichier .lnk pointant vers WebPilot.exe.
     /// Utilise WScript.Shell via COM.
     /// </summary>
@@ -212,7 +206,7 @@ public sealed partial class MainWindow : Window
     {
         if (create)
         {
-            CreateShortcutFile(StartMenuShortcutPath);
+            CreateAppShortcut(StartMenuShortcutPath);
         }
         else
         {
