@@ -36,7 +36,7 @@ public static class BrowserLauncher
         // A private launch without a profile path passes only the private flag, which may be empty
         // for unknown browsers, so the browser starts with no arguments.
         var arguments = string.IsNullOrEmpty(profile.ProfilePath) && profile.LaunchPrivate
-            ? WebPilot.Services.BrowserPrivateModeService.GetFlag(browserSettings.Key)
+            ? BrowserPrivateModeService.GetFlag(browserSettings.Key)
             : BuildArguments(browserSettings.Arguments, ResolveProfilePath(profile, browser), profile.LaunchPrivate, browserSettings.Key);
 
         var startInfo = new ProcessStartInfo
@@ -92,7 +92,7 @@ public static class BrowserLauncher
         if (!launchPrivate)
             return string.Empty;
 
-        var flag = WebPilot.Services.BrowserPrivateModeService.GetFlag(browserKey);
+        var flag = BrowserPrivateModeService.GetFlag(browserKey);
         if (!string.IsNullOrEmpty(flag))
             return $" {flag}";
 
